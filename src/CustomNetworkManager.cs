@@ -268,6 +268,11 @@ public class CustomNetworkManager : NetworkManager
             ClientScene.Ready(conn);
         }
         base.OnClientSceneChanged(conn);
+
+        foreach (Behaviour m in handlers)
+        {
+            (m as IHandler).OnlineSceneLoadedClient();
+        }
     }
     // Start & Stop
     /// <summary>

@@ -261,5 +261,7 @@ public class MapHandler : MonoBehaviour, IHandler
 
     public void OnlineSceneLoadedClient()
     {
+        MapChunk refChunk = LoadChunk(0, 0);
+        SpawnChunk(refChunk.chunkX, refChunk.chunkY, refChunk.tiles);
     }
 }

@@ -1,0 +1,6 @@
+using Mirror;
+
+public class PlayerName : NetworkBehaviour
+{
+    [SyncVar] public string playerName;
+}
