@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using Mirror;
@@ -34,18 +37,16 @@ public class Game : IDisposable
         Frames(2);
     }
 
-    static string FindRoot()
-    {
-        string dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "Game.slnx")))
-            dir = Path.GetDirectoryName(dir);
-        return dir;
-    }
+    static string FindRoot([CallerFilePath] string file = "") => Path.GetDirectoryName(Path.GetDirectoryName(file));
 
     static MongoServer.Server StartDatabase()
     {
         MongoServer.Server server = MongoServer.Server.Start(0, Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("MONGODB_URI", $"mongodb://127.0.0.1:{server.Port}/game");
+        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        Environment.SetEnvironmentVariable("GAME_PORT", ((IPEndPoint)free.LocalEndpoint).Port.ToString());
+        free.Stop();
         Resources.root = Path.Combine(Root, "Assets", "Resources");
         return server;
     }
@@ -93,6 +94,25 @@ public class Game : IDisposable
         Child child = new Child(lines);
         children.Add(child.process);
         return child;
+    }
+
+    /// <summary>Registers an account through a dedicated server in another process, then stops it.</summary>
+    public void Register(string name, string password)
+    {
+        Child server = Child("server");
+        Type($"register {name} {password}");
+        Assert.True(Shows("Account created successfully"), Output);
+        Type("popup");
+        server.process.Kill(true);
+        server.process.WaitForExit();
+    }
+
+    /// <summary>Registers an account and plays it on a host in this process.</summary>
+    public void Host(string name)
+    {
+        Register(name, "pw");
+        Type($"host {name} pw");
+        Assert.True(Shows("playerNameText: " + name), Output);
     }
 
     public void Dispose()

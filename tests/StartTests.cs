@@ -13,3 +13,15 @@ public class StartTests
         Assert.DoesNotContain("Exception", game.Output);
     }
 }
+
+public class HostSmoke
+{
+    [Fact]
+    public void HostPlays()
+    {
+        using Game game = new Game();
+        game.Host(Game.Unique("h"));
+        game.Type("console additem 0 2 0 5", "key I");
+        Assert.True(game.Shows("InventorySlotAmount: 5"), game.Output);
+    }
+}

@@ -84,6 +84,7 @@ public class NetworkConnection
 	internal static TcpListener Listen(int port, Inbox inbox)
 	{
 		var l = new TcpListener(IPAddress.Any, port);
+		l.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 		l.Start();
 		int ids = 0;
 		new Thread(() =>

@@ -68,7 +68,7 @@ public static class Mathf
     public const float Deg2Rad = MathF.PI / 180, Rad2Deg = 180 / MathF.PI;
     public static int Min(int a, int b) => Math.Min(a, b);
     public static int Max(int a, int b) => Math.Max(a, b);
-    public static int Clamp(int v, int min, int max) => Math.Clamp(v, min, max);
+    public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => Math.Clamp(v, 0, 1);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float MoveTowards(float c, float t, float d) => Math.Abs(t - c) <= d ? t : c + Math.Sign(t - c) * d;

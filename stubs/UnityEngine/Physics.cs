@@ -6,6 +6,7 @@ public enum ForceMode2D { Force, Impulse }
 public class Rigidbody2D : Component
 {
     public Vector2 velocity;
+    public float drag;
     public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) => velocity += force * (mode == ForceMode2D.Impulse ? 1 : Time.deltaTime);
 }
 
@@ -25,7 +26,11 @@ public static class Physics2D
     // Moves bodies; OnTriggerEnter2D on both objects of each pair starting to overlap.
     internal static void Step()
     {
-        foreach (var r in Object.FindObjectsOfType<Rigidbody2D>()) r.transform.position += (Vector3)(r.velocity * Time.deltaTime);
+        foreach (var r in Object.FindObjectsOfType<Rigidbody2D>())
+        {
+            r.velocity *= 1 / (1 + r.drag * Time.deltaTime);
+            r.transform.position += (Vector3)(r.velocity * Time.deltaTime);
+        }
         var cs = All();
         var now = new HashSet<(Collider2D, Collider2D)>();
         for (int i = 0; i < cs.Length; i++)
