@@ -30,6 +30,9 @@ public class Game : IDisposable
     readonly StringWriter output = new StringWriter();
     readonly TextWriter console = Console.Out;
 
+    // Explicit, so the database and the port are set up before the first scene is built.
+    static Game() { }
+
     public Game()
     {
         Console.SetOut(output);
@@ -99,7 +102,8 @@ public class Game : IDisposable
     /// <summary>Registers an account through a dedicated server in another process, then stops it.</summary>
     public void Register(string name, string password)
     {
-        Child server = Child("server");
+        Child server = Child("server", "show");
+        Assert.True(server.Prints("Address:", 60));
         Type($"register {name} {password}");
         Assert.True(Shows("Account created successfully"), Output);
         Type("popup");
