@@ -9,14 +9,6 @@ public class AccountTests
     static BsonDocument Doc(string col, string field, string v) =>
         MongoDBConnector.Instance.Db.GetCollection<BsonDocument>(col).Find(new BsonDocument(field, v)).FirstOrDefault();
 
-    // A dedicated server in a child process, once it listens (the login screen gives up after 5 s).
-    static Child Server(Game g)
-    {
-        Child c = g.Child("server", "show");
-        Assert.True(c.Prints("Address:", 60));
-        return c;
-    }
-
     // Types a line against the running server until the popup shows the text and the client has let go.
     static void Popup(Game g, string line, string text)
     {
@@ -28,7 +20,7 @@ public class AccountTests
 
     static void Register(Game g, string n)
     {
-        Child c = Server(g);
+        Child c = g.Server();
         Popup(g, $"register {n} pw", "Account created successfully");
         c.process.Kill(true);
         c.process.WaitForExit();
@@ -58,7 +50,7 @@ public class AccountTests
     {
         using Game game = new Game();
         string n = Game.Unique("r");
-        Server(game);
+        game.Server();
         Popup(game, $"register {n} pw", "Account created successfully");
         BsonDocument a = Doc("accounts", "username", n), c = Doc("characters", "characterName", n);
         Assert.Equal(a["identifier"], c["identifier"]);
@@ -71,7 +63,7 @@ public class AccountTests
     {
         using Game game = new Game();
         string n = Game.Unique("l");
-        Server(game);
+        game.Server();
         Popup(game, $"register {n} pw", "Account created successfully");
         game.Type($"login {n} pw");
         Assert.True(game.Shows("playerNameText: " + n), game.Output);
@@ -119,7 +111,7 @@ public class AccountTests
         Assert.True(NetworkClient.active);
         Assert.True(game.Until(() => !NetworkClient.active, 15));
         string n = Game.Unique("f");
-        Server(game);
+        game.Server();
         Popup(game, $"register {n} pw", "Account created successfully");
         Popup(game, $"register {n} x", "Account already exists");
         Popup(game, $"login {n} x", "Wrong password");

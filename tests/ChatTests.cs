@@ -10,8 +10,7 @@ public class ChatTests
 
     static Child Serve(Game g, params string[] names)
     {
-        Child s = g.Child("server", "show");
-        Assert.True(s.Prints("Address"), "server did not start");
+        Child s = g.Server();
         foreach (string n in names)
         {
             g.Type($"register {n} pw");

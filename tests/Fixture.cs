@@ -99,11 +99,18 @@ public class Game : IDisposable
         return child;
     }
 
-    /// <summary>Registers an account through a dedicated server in another process, then stops it.</summary>
-    public void Register(string name, string password)
+    /// <summary>A dedicated server in another process, once it runs (the login screen waits only 5 s).</summary>
+    public Child Server()
     {
         Child server = Child("server", "show");
         Assert.True(server.Prints("Address:", 60));
+        return server;
+    }
+
+    /// <summary>Registers an account through a dedicated server in another process, then stops it.</summary>
+    public void Register(string name, string password)
+    {
+        Child server = Server();
         Type($"register {name} {password}");
         Assert.True(Shows("Account created successfully"), Output);
         Type("popup");

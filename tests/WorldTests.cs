@@ -21,7 +21,7 @@ public class WorldTests
     static void Client(Game g, float pos = 0)
     {
         string n = Game.Unique("w");
-        Assert.True(g.Child("server", "show").Prints("Address"));
+        g.Server();
         g.Type($"register {n} pw");
         Assert.True(g.Shows("Account created"), g.Output);
         var c = MongoDBConnector.Instance.Db.GetCollection<CharacterInformation>("characters");
