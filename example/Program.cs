@@ -24,6 +24,8 @@ public class Player
     {
         this.scene = scene;
         NetworkClient.RegisterHandler<DebugMessage>(PrintReply, false);
+        // The first frame starts the scene, so nothing typed meets a login screen not yet set up.
+        Application.RunFrame();
     }
 
     public bool Busy => current != null || !lines.IsEmpty;
