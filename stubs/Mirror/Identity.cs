@@ -79,7 +79,6 @@ public class NetworkBehaviour : MonoBehaviour
     public bool isServer => netIdentity?.isServer == true;
     public bool isClient => netIdentity?.isClient == true;
     public bool isLocalPlayer => netIdentity?.isLocalPlayer == true;
-    public bool hasAuthority => isLocalPlayer;
     public uint netId => netIdentity?.netId ?? 0;
     public NetworkConnectionToClient connectionToClient => netIdentity?.connectionToClient;
     public virtual void OnStartServer() { }

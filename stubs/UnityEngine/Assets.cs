@@ -86,6 +86,5 @@ public class Animator : Behaviour
     public RuntimeAnimatorController runtimeAnimatorController;
     Dictionary<string, bool> p = new();
     public void SetBool(string name, bool value) => p[name] = value;
-    public bool GetBool(string name) => p.GetValueOrDefault(name);
     public void SetTrigger(string name) => p[name] = true;
 }

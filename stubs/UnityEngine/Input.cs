@@ -11,7 +11,6 @@ public static class Input
     public static Vector2 mouseScrollDelta;
     public static void PressKey(KeyCode k) => down.Add(k);
     public static void PressMouseButton(int b) => down.Add(b);
-    public static void HoldKey(KeyCode k, bool hold) => Hold(k, hold);
     public static void HoldMouseButton(int b, bool hold) => Hold(b, hold);
     static void Hold(object o, bool hold) { if (hold) held.Add(o); else held.Remove(o); }
     public static bool GetKeyDown(KeyCode k) => down.Contains(k);

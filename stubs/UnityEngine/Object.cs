@@ -164,7 +164,6 @@ public class Transform : Component, IEnumerable
     }
     public Vector3 position { get => (p?.position ?? default) + localPosition; set => localPosition = value - (p?.position ?? default); }
     public Quaternion rotation { get => (p?.rotation ?? Quaternion.identity) * localRotation; set => localRotation = Quaternion.Inverse(p?.rotation ?? Quaternion.identity) * value; }
-    public int childCount => kids.Count;
     public Transform GetChild(int index) => kids[index];
     public Transform Find(string n) => kids.FirstOrDefault(k => k.name == n);
     public void SetAsLastSibling() { p?.kids.Remove(this); p?.kids.Add(this); }
