@@ -86,7 +86,9 @@ public class Chat : MonoBehaviour, IHandler
             {
                 cm.senderID = 0;
                 cm.senderName = "SYSTEM";
-                messages.Add(cm);
+                messages.Insert(0, cm);
+                if (messages.Count > maxMessagesLogged)
+                    messages.RemoveAt(maxMessagesLogged);
             }
             else
             {

@@ -81,10 +81,11 @@ class CommandParser
 
     private void Teleport(string[] segments, NetworkConnection requester)
     {
+        if (segments.Length < 4) return;
         NetworkConnection val = GetID(segments[1]);
-        if (val != null && val.isAuthenticated && val.identity != null)
+        if (val != null && val.isAuthenticated && val.identity != null && int.TryParse(segments[2], out int x) && int.TryParse(segments[3], out int y))
         {
-            val.identity.transform.position = new Vector2(int.Parse(segments[2]), int.Parse(segments[3]));
+            val.identity.transform.position = new Vector2(x, y);
         }
     }
 
@@ -130,9 +131,9 @@ class CommandParser
             }
             if (text.Length > 0) text = text.Substring(0, text.Length - 1);
         }
-        else
+        else if (commandDelegates.TryGetValue(segments[1].ToLower(), out CommandDefinition definition))
         {
-            text = commandDelegates[segments[1]].description;
+            text = definition.description;
         }
 
         DebugMessage message = new DebugMessage
@@ -151,7 +152,7 @@ class CommandParser
 
         foreach (KeyValuePair<int, NetworkConnectionToClient> kvp in NetworkServer.connections)
         {
-            if (kvp.Value.isAuthenticated)
+            if (kvp.Value.isAuthenticated && kvp.Value.identity != null)
             {
                 string name = kvp.Value.identity.GetComponent<PlayerName>().playerName;
 

@@ -3,6 +3,7 @@ using SwiftAuth.Schemas;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using UnityEngine;
 using static Chat;
 
@@ -97,6 +98,10 @@ public class CustomNetworkManager : NetworkManager
 
     private void ProcessInput(NetworkConnection c, ConsoleMessage m)
     {
+        // Admin commands are taken only from the server's own machine.
+        if (c.address != "localhost" && !(IPAddress.TryParse(c.address, out IPAddress ip) && IPAddress.IsLoopback(ip)))
+            return;
+
         cmdParser.ParseCommand(m.message, c);
     }
 

@@ -30,7 +30,8 @@ public class ItemHandler : MonoBehaviour, IHandler
             if (item == Item.ItemType.Coin || item == 0)
                 continue;
 
-            items[item] = new Dictionary<int, Item>();
+            if (!items.ContainsKey(item))
+                items[item] = new Dictionary<int, Item>();
         }
 
         // Load from DB

@@ -133,12 +133,12 @@ public class LoginScreen : MonoBehaviour
     /// </summary>
     IEnumerator ConnectionRoutine()
     {
-        curTimeout = 0;
         // Empty fields end the attempt before any client is started.
         if(username.text == "" || password.text == "") yield break;
         // A second press while an attempt is running is dropped, so only one client start is in
         // flight.
         if(doingNetworkOperation) yield break;
+        curTimeout = 0;
         manager.StartClient();
         doingNetworkOperation = true; 
         // With a 5s timeout and 0.4s steps, the loop can run 13 times (curTimeout about 5.2)
@@ -148,9 +148,7 @@ public class LoginScreen : MonoBehaviour
             yield return new WaitForSeconds(0.4f);
             curTimeout += 0.4f;
         }
-        // HasDH is checked first, so a handshake that lands after curTimeout has reached the limit
-        // is still treated as a timeout.
-        if(curTimeout >= registerAuthTimeout) //Timeout
+        if(!auth.HasDH) //Timeout
         {
             doingNetworkOperation = false;
             manager.StopClient();
@@ -163,10 +161,9 @@ public class LoginScreen : MonoBehaviour
 
     IEnumerator RegisterRoutine()
     {
-        // Unlike ConnectionRoutine, empty fields are checked before curTimeout is reset.
         if(username.text == "" || password.text == "") yield break;
-        curTimeout = 0;
         if(doingNetworkOperation) yield break;
+        curTimeout = 0;
         doingNetworkOperation = true;
         manager.StartClient();
         while(!auth.HasDH && curTimeout <= registerAuthTimeout)
@@ -175,7 +172,7 @@ public class LoginScreen : MonoBehaviour
             curTimeout += 0.4f;
         }
         
-        if(curTimeout >= registerAuthTimeout) //Timeout
+        if(!auth.HasDH) //Timeout
         {
             doingNetworkOperation = false;
             manager.StopClient();

@@ -106,7 +106,7 @@ public class MapHandler : MonoBehaviour, IHandler
         return loadedTilesets[path][tileID];
     }
     
-    void SaveChunk(MapChunk chunk)
+    bool SaveChunk(MapChunk chunk)
     {
         var collection = MongoDBConnector.Instance.Db.GetCollection<MapChunk>("map"); 
             
@@ -120,10 +120,12 @@ public class MapHandler : MonoBehaviour, IHandler
         try
         {
           collection.ReplaceOne(filter, chunk, options);
+          return true;
         }
         catch (Exception e)
         {
             Debug.Log(e.ToString());
+            return false;
         }
     }
 
@@ -197,7 +199,7 @@ public class MapHandler : MonoBehaviour, IHandler
     }
 
     /// <summary>
-    /// Bit layout: tileID bits 0-8, tileSet 9-15, posY 16-21, posX 22-27, layer 27-29. Example:
+    /// Bit layout: tileID bits 0-8, tileSet 9-15, posY 16-21, posX 22-27, layer 28-30. Example:
     /// posX 2, posY 3, tileSet 1, tileID 5 gives 0x00830205. Oversized fields overlap because they
     /// are combined with XOR.
     /// </summary>
@@ -207,14 +209,14 @@ public class MapHandler : MonoBehaviour, IHandler
                ((uint) tileSet) << 9     ^
                ((uint) posY) << 16          ^
                ((uint) posX) << 22         ^
-               ((uint) layer << 27);
+               ((uint) layer << 28);
     }
 
     private static Tile GetTile(uint tile)
     {
         return new Tile
         {
-            tileLayer = (ushort) ((tile & 0b01110000_00000000_00000000_00000000) >> 27),
+            tileLayer = (ushort) ((tile & 0b01110000_00000000_00000000_00000000) >> 28),
             tilePosX = (ushort) ((tile   & 0b00001111_11000000_00000000_00000000) >> 22),
             tilePosY = (ushort)(((tile   & 0b00000000_00111111_00000000_00000000)) >> 16),
             tileSet = (ushort)(((tile    & 0b00000000_00000000_11111110_00000000)) >> 9),
@@ -254,14 +256,16 @@ public class MapHandler : MonoBehaviour, IHandler
 
     public void OnlineSceneLoadedServer()
     {
-        // Only chunk (0,0) is loaded; if it is missing, SpawnChunk receives null and throws.
+        // Only chunk (0,0) is loaded; if it is missing, nothing is spawned.
         MapChunk refChunk = LoadChunk(0, 0);
-        SpawnChunk(refChunk);
+        if (refChunk != null)
+            SpawnChunk(refChunk);
     }
 
     public void OnlineSceneLoadedClient()
     {
         MapChunk refChunk = LoadChunk(0, 0);
-        SpawnChunk(refChunk.chunkX, refChunk.chunkY, refChunk.tiles);
+        if (refChunk != null)
+            SpawnChunk(refChunk.chunkX, refChunk.chunkY, refChunk.tiles);
     }
 }

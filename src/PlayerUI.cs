@@ -254,7 +254,7 @@ public class PlayerUI : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
         foreach (KeyValuePair<KeyCode, DraggingItem.WindowType> k in windowKeys)
         {
-            if (Input.GetKeyDown(k.Key))
+            if (Input.GetKeyDown(k.Key) && !chatInput.isFocused)
             {
                 ToggleWindow(k.Value);
             }

@@ -12,7 +12,8 @@ public class Shooting : NetworkBehaviour
     [SerializeField] private GameObject projectilePrefab;
 
     // dictionary to hold active projs
-    private Dictionary<System.Guid, Projectile> spawnedProjectiles = new Dictionary<System.Guid, Projectile>();
+    // One for all shooters, as only the local player's handlers look copies up.
+    private static Dictionary<System.Guid, Projectile> spawnedProjectiles = new Dictionary<System.Guid, Projectile>();
 
     // on start local player
     public override void OnStartLocalPlayer()

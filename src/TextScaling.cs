@@ -38,6 +38,13 @@ public class TextScaling : MonoBehaviour
                                                 System.String.Empty).Split('\n');
         // Adds one line beyond the line count. For example, 3 lines give 4 * 10 = 40, plus
         // extraYHeight 40 = 80.
+        foreach (string s in string.Join(" ", splitItemDescLines).Split(' '))
+        {
+            if (s.Length > longestItemDescWord)
+            {
+                longestItemDescWord = s.Length;
+            }
+        }
         NumberOfLines += splitItemDescLines.Length + 1;
         
         int height = (int)(NumberOfLines * lineHeight);

@@ -1,4 +1,7 @@
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Mirror;
@@ -93,6 +96,16 @@ public class ChatTests
     {
         using Game g = new Game();
         Serve(g);
+        // From another machine (this one's network address) the console is refused.
+        IPAddress far = NetworkInterface.GetAllNetworkInterfaces().SelectMany(i => i.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+            .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        if (far != null)
+        {
+            g.Type("address " + far, "console say far");
+            Assert.False(g.Until(() => g.Output.Contains("[Server]: far"), 3), g.Output);
+            g.scene.manager.StopClient();
+            g.Type("address 127.0.0.1");
+        }
         Says(g, "say", "Not enough arguments");
         Says(g, "additem x 2 0", "Invalid argument count");
         Says(g, "additem nobody 2 0 5", "Player does not exist");

@@ -1,5 +1,7 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Mirror;
 using MongoDB.Driver;
@@ -48,6 +50,9 @@ public class WorldTests
         Client(g);
         SpriteRenderer r = All<SpriteRenderer>().Single(x => x.sortingOrder == -1);
         Assert.Equal((new Rect(0, 0, 1024, 1024), Vector3.zero), (r.sprite.rect, r.transform.position));
+        // A tile's layer is packed clear of its X position.
+        uint packed = (uint)typeof(MapHandler).GetMethod("GetTileSaved", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { (ushort)1, (ushort)2, (ushort)3, (ushort)1, (ushort)5 });
+        Assert.Equal(0x10830205u, packed);
     }
 
     [Fact]
@@ -153,8 +158,13 @@ public class WorldTests
         Shoot(Me, m, 12, new Vector2(1, 0));
         Assert.True(g.Until(() => m.currentHp == 8));
         Assert.True(g.Until(() => { c.Type("show"); Thread.Sleep(100); return c.Output.Contains("TextIndicator: -12HP"); }), c.Output);
+        Projectile[] before = All<Projectile>();
         Shoot(other, m, 100, new Vector2(0, 1));
+        System.Guid shot = All<Projectile>().Except(before).Single(p => p.isServer).guid;
         Assert.True(g.Until(() => m.GetComponent<MobCombat>().IsDead) && g.Shows("-8HP"));
+        // The other player's shot, once ended, is no longer tracked on this host.
+        FieldInfo tracked = typeof(Shooting).GetField("spawnedProjectiles", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+        Assert.True(g.Until(() => All<Shooting>().All(s => !((IDictionary)tracked.GetValue(s)).Contains(shot))));
         Assert.Equal((0, 6, 4), (m.currentHp, Me.GetComponent<PlayerStats>().currentXp, other.GetComponent<PlayerStats>().currentXp));
         Assert.True(g.Until(() => !m && sp.curMobsSpawned == 2 && Slimes() == 2));
         Assert.True(g.Until(() => sp.curMobsSpawned == 3 && Slimes() == 3, 10));
