@@ -36,8 +36,6 @@ public class TextScaling : MonoBehaviour
         int NumberOfLines = 0;
         string[] splitItemDescLines = Regex.Replace(itemDesc.text, "<.*?>",
                                                 System.String.Empty).Split('\n');
-        // Adds one line beyond the line count. For example, 3 lines give 4 * 10 = 40, plus
-        // extraYHeight 40 = 80.
         foreach (string s in string.Join(" ", splitItemDescLines).Split(' '))
         {
             if (s.Length > longestItemDescWord)
@@ -45,6 +43,8 @@ public class TextScaling : MonoBehaviour
                 longestItemDescWord = s.Length;
             }
         }
+        // Adds one line beyond the line count. For example, 3 lines give 4 * 10 = 40, plus
+        // extraYHeight 40 = 80.
         NumberOfLines += splitItemDescLines.Length + 1;
         
         int height = (int)(NumberOfLines * lineHeight);
