@@ -25,13 +25,13 @@ public class ItemHandler : MonoBehaviour, IHandler
 
     public void InitializeItems()
     {
-        foreach (Item.ItemType item in Enum.GetValues(typeof(Item.ItemType)).Cast<Item.ItemType>())
+        foreach (Item.ItemType type in Enum.GetValues(typeof(Item.ItemType)).Cast<Item.ItemType>())
         {
-            if (item == Item.ItemType.Coin || item == 0)
+            if (type == Item.ItemType.Coin || type == Item.ItemType.None)
                 continue;
 
-            if (!items.ContainsKey(item))
-                items[item] = new Dictionary<int, Item>();
+            if (!items.ContainsKey(type))
+                items[type] = new Dictionary<int, Item>();
         }
 
         // Load from DB
@@ -116,7 +116,7 @@ public class ItemHandler : MonoBehaviour, IHandler
 
     public Item GetItem(Item.ItemType type, int itemID)
     {
-        if (type == Item.ItemType.Coin || type == 0)
+        if (type == Item.ItemType.Coin || type == Item.ItemType.None)
             return new Item();
 
         if (items[type].TryGetValue(itemID, out Item val))
