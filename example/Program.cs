@@ -54,7 +54,7 @@ public class Player
 
     static void PrintReply(NetworkConnection conn, DebugMessage m)
     {
-        Console.ForegroundColor = (ConsoleColor)m.c;
+        Console.ForegroundColor = (ConsoleColor)m.color;
         Console.WriteLine(m.message);
         Console.ResetColor();
     }

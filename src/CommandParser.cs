@@ -53,7 +53,7 @@ class CommandParser
     }
 
     // Can search for a networkconnection by name or id
-    private NetworkConnection GetID(string name)
+    private NetworkConnection GetConnection(string name)
     {
         if (Regex.IsMatch(name, @"^[0-9]+$"))
         {
@@ -82,7 +82,7 @@ class CommandParser
     private void Teleport(string[] segments, NetworkConnection requester)
     {
         if (segments.Length < 4) return;
-        NetworkConnection val = GetID(segments[1]);
+        NetworkConnection val = GetConnection(segments[1]);
         if (val != null && val.isAuthenticated && val.identity != null && int.TryParse(segments[2], out int x) && int.TryParse(segments[3], out int y))
         {
             val.identity.transform.position = new Vector2(x, y);
@@ -104,12 +104,12 @@ class CommandParser
         {
             message = string.Join(" ", segments.Skip(1));
             dm.message = "[Server]: " + message;
-            dm.c = 13;
+            dm.color = 13;
         }
         else
         {
             dm.message = "Not enough arguments";
-            dm.c = 12;
+            dm.color = 12;
         }
 
         if (message != "")
@@ -139,7 +139,7 @@ class CommandParser
         DebugMessage message = new DebugMessage
         {
             message = text,
-            c = 10
+            color = 10
         };
         requester.Send(message);
     }
@@ -163,7 +163,7 @@ class CommandParser
         if (msg.Length > 0) msg = msg.Substring(0, msg.Length - 1);
 
         dm.message = msg;
-        dm.c = 10;
+        dm.color = 10;
 
         requester.Send(dm);
     }
@@ -173,7 +173,7 @@ class CommandParser
         DebugMessage dm = new DebugMessage();
         if (segments.Length < 5)
         {
-            dm.c = 12;
+            dm.color = 12;
             dm.message = "Invalid argument count";
             requester.Send(dm);
             return;
@@ -181,7 +181,7 @@ class CommandParser
 
         try
         {
-            NetworkConnection id = GetID(segments[1]);
+            NetworkConnection connection = GetConnection(segments[1]);
 
             int itemID = int.Parse(segments[3]);
 
@@ -199,21 +199,21 @@ class CommandParser
                 item.amount = 1;
             }
 
-            if (id != null)
+            if (connection != null)
             {
-                id.identity.GetComponent<PlayerInventory>().AddItem(item);
-                dm.c = 10;
+                connection.identity.GetComponent<PlayerInventory>().AddItem(item);
+                dm.color = 10;
                 dm.message = $"Added {item.name}x{item.amount} to player: {segments[1]}";
             }
             else
             {
-                dm.c = 12;
+                dm.color = 12;
                 dm.message = "Player does not exist";
             }
         }
         catch
         {
-            dm.c = 12;
+            dm.color = 12;
             dm.message = "Syntax error";
         }
 
