@@ -94,16 +94,13 @@ public class Shooting : NetworkBehaviour
         // Facing angle in degrees. For example, velocity (0, 8) gives 90 and (-8, 0) gives 180.
         float faceAngle = Mathf.Atan2(projVelocity.y, projVelocity.x) * Mathf.Rad2Deg;
 
-        // spawn pos
-        Vector2 spawnPos = spawnPosition;
-
         // create msg for server and all clients
         System.Guid guid = System.Guid.NewGuid();
         // Lifetime is fixed at 1.5 seconds for every caller.
         ProjectileSpawnMessage spawnMsg = new ProjectileSpawnMessage()
         {
             projGUID = guid,
-            position = spawnPos,
+            position = spawnPosition,
             velocity = projVelocity,
             rotation = faceAngle,
             timeAlive = 1.5f,
@@ -111,10 +108,10 @@ public class Shooting : NetworkBehaviour
         };
 
         // projectile for host or server player
-        GameObject player = Instantiate(projectilePrefab, spawnPos, Quaternion.Euler(0, 0, faceAngle));
+        GameObject projectileObject = Instantiate(projectilePrefab, spawnPosition, Quaternion.Euler(0, 0, faceAngle));
         // Only this copy gets damage and flags; the messages do not carry them.
-        player.GetComponent<Rigidbody2D>().velocity = projVelocity;
-        Projectile projectile = player.GetComponent<Projectile>();
+        projectileObject.GetComponent<Rigidbody2D>().velocity = projVelocity;
+        Projectile projectile = projectileObject.GetComponent<Projectile>();
         projectile.damage = damage;
         projectile.flags = flags;
         projectile.guid = guid;
