@@ -108,7 +108,7 @@ public class MobMovement : MonoBehaviour
         var oldPosition = new Vector2(transform.position.x, transform.position.y);
         while(Vector2.Distance(newLocation, oldPosition) > 0.1f)
         {
-            transform.position = Vector2.MoveTowards(transform.position, new Vector2(newLocation.x, newLocation.y),
+            transform.position = Vector2.MoveTowards(transform.position, newLocation,
                 (mobCombat.IsFlinching ? 0.025f : 0.05f) * Time.deltaTime);
             oldPosition = transform.position;
             animator.animator.SetBool("Moving", true);
