@@ -198,14 +198,14 @@ public class CustomNetworkManager : NetworkManager
     /// <param name="conn">Connection from client.</param>
     public override void OnServerAddPlayer(NetworkConnection conn)
     {
-        AuthInfo auth = (AuthInfo)conn.authenticationData;
+        AuthInfo authInfo = (AuthInfo)conn.authenticationData;
 
 
         GameObject player = Instantiate(playerPrefab);
         PlayerInformationSaverLoader playerSaver = player.GetComponent<PlayerInformationSaverLoader>();
 
         CharacterInformation pInfo = MongoDBConnector.Instance.FindDocument<CharacterInformation>("characters",
-            x => x.characterID == auth.characterID && x.identifier == auth.playerIdentifer);
+            x => x.characterID == authInfo.characterID && x.identifier == authInfo.playerIdentifer);
 
         connectionNames[pInfo.characterName] = conn.connectionId;
         connectionNamesReverse[conn.connectionId] = pInfo.characterName;
