@@ -69,11 +69,11 @@ public class MapHandler : MonoBehaviour, IHandler
 
     void InitializeSprites()
     {
-        TextAsset referenceJson = Resources.Load<TextAsset>("TileSets/TileSetReference");
-        Debug.Log(referenceJson.text);
+        TextAsset referenceText = Resources.Load<TextAsset>("TileSets/TileSetReference");
+        Debug.Log(referenceText.text);
         // Each bracketed "[key:path]" match becomes a key and a Resources path under "TileSets/";
         // a path containing ':' would be cut at the first one.
-        foreach (string value in Regex.Matches(referenceJson.text, @"\[(.*?)\]").OfType<Match>().Select(m => m.Groups[0].Value).ToArray())
+        foreach (string value in Regex.Matches(referenceText.text, @"\[(.*?)\]").OfType<Match>().Select(m => m.Groups[0].Value).ToArray())
         {
             var   keyValue = value.Split(':');
             // Substring(1) drops the leading '['; int.Parse throws on a key that is not a number.
